@@ -114,7 +114,8 @@ class Provisionador : Form
     {
         string fonte = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "fonts", "Inter-Regular.ttf");
         fontes.AddFontFile(fonte);
-        familia = fontes.Families[0];
+        // No Mono, a família de uma PrivateFontCollection não pode ser medida; usa a mesma fonte pelo nome, instalada no sistema.
+        familia = Type.GetType("Mono.Runtime") == null ? fontes.Families[0] : new FontFamily(fontes.Families[0].Name);
         adb = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "adb", "adb.exe");
 
         Text = "Provisionar aparelhos — Zalvotec · kit 2026.09.17.3";

@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A janela real do kit, criada e clicada como uma pessoa faria.
+sealed class Janela : IDisposable
+{
+    const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    public static readonly Type Tipo = Type.GetType("Provisionador, Provisionador", true);
+    public readonly Form Form;
+
+    public Janela()
+    {
+        Form = (Form)Activator.CreateInstance(Tipo, true);
+        Form.Show();
+        Application.DoEvents();
+    }
+
+    public static object Estatico(string nome) { return Tipo.GetField(nome, Privado).GetValue(null); }
+    public T Campo<T>(string nome) { return (T)Tipo.GetField(nome, Privado).GetValue(Form); }
+    public string Texto(string controle) { return Campo<Control>(controle).Text; }
+    public string Rotulo(string botao) { var b = Campo<Control>(botao); return (string)b.GetType().GetField("Rotulo").GetValue(b); }
+
+    public void Clicar(string botao)
+    {
+        typeof(Control).GetMethod("OnClick", Privado).Invoke(Campo<Control>(botao), new object[] { EventArgs.Empty });
+        Application.DoEvents();
+    }
+
+    // Bombeia a fila de mensagens até a condição valer (o trabalho corre noutra thread e volta por Invoke).
+    public void Esperar(Func<bool> pronto, int segundos = 60)
+    {
+        var relogio = Stopwatch.StartNew();
+        while (!pronto())
+        {
+            if (relogio.Elapsed.TotalSeconds > segundos) throw new TimeoutException("A janela não chegou ao estado esperado: " + Texto("estado"));
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(20);
+        }
+    }
+
+    public void Dispose() { Form.Dispose(); }
+}
