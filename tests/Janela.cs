@@ -45,3 +45,28 @@ sealed class Janela : IDisposable
 
     public void Dispose() { Form.Dispose(); }
 }
+
+// Uma cópia nova de um modelo de aparelho do stand-in do adb (stubs/adb/), apontada por ADB_APARELHO.
+static class Aparelho
+{
+    public static string Raiz()
+    {
+        var pasta = AppDomain.CurrentDomain.BaseDirectory;
+        while (!System.IO.Directory.Exists(System.IO.Path.Combine(pasta, "stubs"))) pasta = System.IO.Path.GetDirectoryName(pasta.TrimEnd('/'));
+        return pasta;
+    }
+
+    public static string Novo(string modelo)
+    {
+        var origem = System.IO.Path.Combine(Raiz(), "stubs", "adb", modelo);
+        var destino = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "aparelho-" + Guid.NewGuid().ToString("N"));
+        foreach (var arquivo in System.IO.Directory.GetFiles(origem, "*", System.IO.SearchOption.AllDirectories))
+        {
+            var copia = destino + arquivo.Substring(origem.Length);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copia));
+            System.IO.File.Copy(arquivo, copia);
+        }
+        Environment.SetEnvironmentVariable("ADB_APARELHO", destino);
+        return destino;
+    }
+}

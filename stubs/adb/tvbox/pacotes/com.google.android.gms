@@ -1,0 +1,2 @@
+package: com.google.android.gms
+versionName: 1.0
