@@ -14,8 +14,9 @@ class Provisionador : Form
 {
     const string PACOTE = "br.com.soldevan.tablet";
     const string ADMIN = PACOTE + "/.AdminReceiver";
-    const string APK_URL = "https://tablet.example/Zalvotec-Tablet.apk";
-    const string NAVEGADOR_URL = "https://tablet.example/webview/webview.json";
+    static readonly string SERVIDOR = Environment.GetEnvironmentVariable("PROVISIONADOR_SERVIDOR") ?? "https://tablet.example";
+    static readonly string APK_URL = SERVIDOR + "/Zalvotec-Tablet.apk";
+    static readonly string NAVEGADOR_URL = SERVIDOR + "/webview/webview.json";
     const int CHROME_MINIMO = 111;
     static readonly Etapa[] ETAPAS_TABLET = new Etapa[]
     {

@@ -13,6 +13,17 @@ sealed class Janela : IDisposable
     public static readonly Type Tipo = Type.GetType("Provisionador, Provisionador", true);
     public readonly Form Form;
 
+    // O servidor de download de mentira (stubs/servidor), um para toda a execução dos testes.
+    static Janela()
+    {
+        var servidor = Process.Start(new ProcessStartInfo("python3", "\"" + System.IO.Path.Combine(Aparelho.Raiz(), "stubs", "servidor", "servidor.py") + "\"")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        servidor.ErrorDataReceived += delegate { };
+        servidor.BeginErrorReadLine();
+        Environment.SetEnvironmentVariable("PROVISIONADOR_SERVIDOR", servidor.StandardOutput.ReadLine());
+        AppDomain.CurrentDomain.ProcessExit += delegate { servidor.Kill(); };
+    }
+
     public Janela()
     {
         Form = (Form)Activator.CreateInstance(Tipo, true);
@@ -29,6 +40,20 @@ sealed class Janela : IDisposable
     {
         typeof(Control).GetMethod("OnClick", Privado).Invoke(Campo<Control>(botao), new object[] { EventArgs.Empty });
         Application.DoEvents();
+    }
+
+    // Avança pelo guia até o último passo do perfil escolhido.
+    public void UltimoPasso()
+    {
+        var total = ((Array)Tipo.GetProperty("ETAPAS", Privado).GetValue(Form)).Length;
+        while (Campo<int>("etapa") < total - 1) Clicar("avancar");
+    }
+
+    // Clica no botão do último passo e espera o trabalho terminar (com sucesso ou não).
+    public void Instalar()
+    {
+        Clicar("avancar");
+        Esperar(() => Rotulo("avancar") != "Trabalhando…");
     }
 
     // Bombeia a fila de mensagens até a condição valer (o trabalho corre noutra thread e volta por Invoke).
