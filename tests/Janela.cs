@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -16,7 +17,7 @@ sealed class Janela : IDisposable
     // O servidor de download de mentira (stubs/servidor), um para toda a execução dos testes.
     static Janela()
     {
-        var servidor = Process.Start(new ProcessStartInfo("python3", "\"" + System.IO.Path.Combine(Aparelho.Raiz(), "stubs", "servidor", "servidor.py") + "\"")
+        var servidor = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Aparelho.Raiz(), "stubs", "servidor", "servidor.py") + "\"")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         servidor.ErrorDataReceived += delegate { };
         servidor.BeginErrorReadLine();
@@ -77,19 +78,19 @@ static class Aparelho
     public static string Raiz()
     {
         var pasta = AppDomain.CurrentDomain.BaseDirectory;
-        while (!System.IO.Directory.Exists(System.IO.Path.Combine(pasta, "stubs"))) pasta = System.IO.Path.GetDirectoryName(pasta.TrimEnd('/'));
+        while (!Directory.Exists(Path.Combine(pasta, "stubs"))) pasta = Path.GetDirectoryName(pasta.TrimEnd('/'));
         return pasta;
     }
 
     public static string Novo(string modelo)
     {
-        var origem = System.IO.Path.Combine(Raiz(), "stubs", "adb", modelo);
-        var destino = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "aparelho-" + Guid.NewGuid().ToString("N"));
-        foreach (var arquivo in System.IO.Directory.GetFiles(origem, "*", System.IO.SearchOption.AllDirectories))
+        var origem = Path.Combine(Raiz(), "stubs", "adb", modelo);
+        var destino = Path.Combine(Path.GetTempPath(), "aparelho-" + Guid.NewGuid().ToString("N"));
+        foreach (var arquivo in Directory.GetFiles(origem, "*", SearchOption.AllDirectories))
         {
             var copia = destino + arquivo.Substring(origem.Length);
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copia));
-            System.IO.File.Copy(arquivo, copia);
+            Directory.CreateDirectory(Path.GetDirectoryName(copia));
+            File.Copy(arquivo, copia);
         }
         Environment.SetEnvironmentVariable("ADB_APARELHO", destino);
         return destino;
