@@ -50,6 +50,14 @@ sealed class Janela : IDisposable
         while (Campo<int>("etapa") < total - 1) Clicar("avancar");
     }
 
+    // Digita o IP da TV box, clica em Conectar e espera a conexão terminar.
+    public void Conectar(string ip)
+    {
+        Campo<TextBox>("ipTv").Text = ip;
+        Clicar("conectarRede");
+        Esperar(() => !Campo<bool>("conectandoRede"));
+    }
+
     // Clica no botão do último passo e espera o trabalho terminar (com sucesso ou não).
     public void Instalar()
     {

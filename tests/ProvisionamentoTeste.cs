@@ -38,9 +38,7 @@ public class ProvisionamentoTeste
         {
             j.Campo<ComboBox>("perfil").SelectedIndex = 1;
             j.UltimoPasso();
-            j.Campo<TextBox>("ipTv").Text = "127.0.0.1";
-            j.Clicar("conectarRede");
-            j.Esperar(() => !j.Campo<bool>("conectandoRede"));
+            j.Conectar("127.0.0.1");
             j.Instalar();
             Concluido(j);
             Assert.Contains("\nApps da lista: 6 desativados, 1 já desativados, 8 ausentes.\n", j.Texto("estado").Replace("\r", ""));
