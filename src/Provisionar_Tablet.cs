@@ -74,9 +74,9 @@ class BotaoPlano : Panel
             // Disabled takes priority over hover, so a disabled button never lightens under the
             // mouse.
             if (!Ativo) fundo = Marca.Borda;
-            else if (sobre) fundo = ControlPaint.Light(CorFundo, 0.12f);
-            // A Transparent CorFundo skips the fill, which gives the ghost style drawn by the
-            // border alone.
+            else if (sobre && CorFundo != Color.Transparent) fundo = ControlPaint.Light(CorFundo, 0.12f);
+            // A Transparent CorFundo skips the fill, hovered or not, which gives the ghost style
+            // drawn by the border alone.
             if (fundo != Color.Transparent)
                 using (SolidBrush b = new SolidBrush(fundo)) e.Graphics.FillPath(b, p);
             // Color.Empty is the default and means no outline.

@@ -1,3 +1,6 @@
+using System;
+using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,6 +25,14 @@ public class GuiaTeste
             j.Clicar("voltar");
             Assert.Equal("Preparo do tablet · passo 5 de 6", j.Texto("contador"));
             Assert.Equal(Campo(etapas[4], "Titulo"), j.Texto("tituloEtapa"));
+            // "Voltar" é um botão fantasma: sob o mouse continua sem preenchimento.
+            var voltar = j.Campo<Control>("voltar");
+            typeof(Control).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(voltar, new object[] { EventArgs.Empty });
+            using (var imagem = new Bitmap(voltar.Width, voltar.Height))
+            {
+                voltar.DrawToBitmap(imagem, new Rectangle(0, 0, imagem.Width, imagem.Height));
+                Assert.Equal(voltar.BackColor.ToArgb(), imagem.GetPixel(12, imagem.Height / 2).ToArgb());
+            }
 
             j.Campo<ComboBox>("perfil").SelectedIndex = 1;
             Application.DoEvents();
