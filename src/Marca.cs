@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Security.Principal;
 using System.Windows.Forms;
 
 static class Marca
