@@ -649,10 +649,10 @@ class Provisionador : Form
         Rodar("shell appops set --user current " + PACOTE + " REQUEST_INSTALL_PACKAGES allow", 20);
 
         var habilitados = Rodar("shell settings --user current get secure enabled_accessibility_services", 15);
-        var ativaDisponivel = Rodar("shell settings --user current get secure accessibility_enabled", 15).Trim();
-        var install = Rodar("shell appops get --user current " + PACOTE + " REQUEST_INSTALL_PACKAGES", 15);
-        if (!ProvisioningPolicy.HasUpdateService(habilitados) || ativaDisponivel != "1" ||
-            !ProvisioningPolicy.InstallAllowed(install))
+        var acessibilidadeLigada = Rodar("shell settings --user current get secure accessibility_enabled", 15).Trim();
+        var permissaoInstalar = Rodar("shell appops get --user current " + PACOTE + " REQUEST_INSTALL_PACKAGES", 15);
+        if (!ProvisioningPolicy.HasUpdateService(habilitados) || acessibilidadeLigada != "1" ||
+            !ProvisioningPolicy.InstallAllowed(permissaoInstalar))
             return "O Android não confirmou todas as permissões. Confira Acessibilidade e Instalar apps desconhecidos para Zalvotec na TV.";
         return null;
     }
